@@ -42,6 +42,17 @@ namespace BrasaZo.History
   }
 
   /// <summary>
+  /// One second of trades: TimeMs is the start of the second, FirstMs and LastMs its first and
+  /// latest trade; Bid and Ask hold the tick prices of the volume traded on each side.
+  /// </summary>
+  internal struct HistoryBin
+  {
+    internal long TimeMs, FirstMs, LastMs;
+    internal WeightedMoments Bid, Ask;
+    internal double UnknownVolume;
+  }
+
+  /// <summary>
   /// An empty Error marks a result the sender considers verified; FirstMs and LastMs are the first
   /// and latest accepted trade times.
   /// </summary>

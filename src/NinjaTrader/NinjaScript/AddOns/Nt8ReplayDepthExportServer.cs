@@ -210,6 +210,70 @@ namespace NinjaTrader.NinjaScript.AddOns
             // × 24 hours ago.
             if (to <= from || from < DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() - (8L * 24 * 60 * 60 * 1000))
                 throw new InvalidOperationException("Historical ticks are limited to the last eight days");
+            RequestProviderTicks(instrument, from, to, stop.Token, (bars, zone) =>
+            {
+                // Quotes count as present if any bar has a positive bid and an ask
+                // above it, and either the bid differs from the trade price or the
+                // spread differs from one tick by more than 1% of a tick. A
+                // NotSupportedException leaves this false, so no quote rows are
+                // written.
+                bool hasBidAskSeries = false;
+                try
+                {
+                    for (int i = 0; i < bars.Bars.Count; i++)
+                    {
+                        double tradeSample = bars.Bars.GetClose(i), bidSample = bars.Bars.GetBid(i), askSample = bars.Bars.GetAsk(i);
+                        double tick = instrument.MasterInstrument.TickSize;
+                        if (bidSample > 0 && askSample > bidSample && (Math.Abs(bidSample - tradeSample) > tick * .01 || Math.Abs((askSample - bidSample) - tick) > tick * .01)) { hasBidAskSeries = true; break; }
+                    }
+                }
+                catch (NotSupportedException) { }
+                using (var csv = new StreamWriter(result.CsvPath, false, new UTF8Encoding(false), 65536))
+                {
+                    double lastBid = 0, lastAsk = 0;
+                    long ticks = 0;
+                    for (int i = 0; i < bars.Bars.Count; i++)
+                    {
+                        if ((i & 8191) == 0) stop.Token.ThrowIfCancellationRequested();
+                        // Bar times are read as local to the configured zone,
+                        // converted to UTC milliseconds and kept only within the
+                        // half-open window [from, to).
+                        DateTime local = DateTime.SpecifyKind(bars.Bars.GetTime(i), DateTimeKind.Unspecified);
+                        long unix = new DateTimeOffset(TimeZoneInfo.ConvertTimeToUtc(local, zone)).ToUnixTimeMilliseconds();
+                        if (unix < from || unix >= to) continue;
+                        string stamp = local.ToString("yyyyMMddHHmmss", CultureInfo.InvariantCulture);
+                        // Fraction is the 100-ns ticks within the second; e.g. 0.25 s
+                        // past the stamp gives 2500000.
+                        string fraction = (local.Ticks % TimeSpan.TicksPerSecond).ToString(CultureInfo.InvariantCulture);
+                        double bid = hasBidAskSeries ? bars.Bars.GetBid(i) : 0;
+                        double ask = hasBidAskSeries ? bars.Bars.GetAsk(i) : 0;
+                        if (bid > 0 && ask > bid)
+                        {
+                            // Bid (kind 1) and ask (kind 0) rows are written only when
+                            // the value changes; trades are kind 2 rows that carry
+                            // volume.
+                            if (bid != lastBid) { WriteTick(csv, 1, stamp, fraction, bid, 0); lastBid = bid; }
+                            if (ask != lastAsk) { WriteTick(csv, 0, stamp, fraction, ask, 0); lastAsk = ask; }
+                        }
+                        long volume = bars.Bars.GetVolume(i);
+                        double price = bars.Bars.GetClose(i);
+                        if (price > 0 && volume > 0) { WriteTick(csv, 2, stamp, fraction, price, volume); ticks++; }
+                    }
+                    // Throws if no trade row fell inside the window.
+                    if (ticks == 0) throw new InvalidDataException("No historical ticks were supplied");
+                }
+                result.SourceKind = hasBidAskSeries ? "ProviderTicks" : "ProviderTicksNoQuotes";
+            });
+            // Here the hash covers the CSV itself, while the replay path hashes the source file.
+            using (var sha = SHA256.Create()) using (var input = File.OpenRead(result.CsvPath)) result.SourceHash = BitConverter.ToString(sha.ComputeHash(input)).Replace("-", "").ToLowerInvariant();
+        }
+        /// <summary>
+        /// Requests the provider's ticks for the window [from, to) of UTC milliseconds on the
+        /// instrument's thread and hands them, with the zone their times are in, to handle on the
+        /// data callback's thread. Any error set there is rethrown here.
+        /// </summary>
+        internal static void RequestProviderTicks(Instrument instrument, long from, long to, CancellationToken token, Action<BarsRequest, TimeZoneInfo> handle)
+        {
             // Continuations run asynchronously, so completing this from the data callback never
             // runs waiting code on that callback's thread.
             var done = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
@@ -234,57 +298,7 @@ namespace NinjaTrader.NinjaScript.AddOns
                         try
                         {
                             if (error != ErrorCode.NoError) throw new InvalidOperationException("Historical ticks unavailable: " + error);
-                            // Quotes count as present if any bar has a positive bid and an ask
-                            // above it, and either the bid differs from the trade price or the
-                            // spread differs from one tick by more than 1% of a tick. A
-                            // NotSupportedException leaves this false, so no quote rows are
-                            // written.
-                            bool hasBidAskSeries = false;
-                            try
-                            {
-                                for (int i = 0; i < bars.Bars.Count; i++)
-                                {
-                                    double tradeSample = bars.Bars.GetClose(i), bidSample = bars.Bars.GetBid(i), askSample = bars.Bars.GetAsk(i);
-                                    double tick = instrument.MasterInstrument.TickSize;
-                                    if (bidSample > 0 && askSample > bidSample && (Math.Abs(bidSample - tradeSample) > tick * .01 || Math.Abs((askSample - bidSample) - tick) > tick * .01)) { hasBidAskSeries = true; break; }
-                                }
-                            }
-                            catch (NotSupportedException) { }
-                            using (var csv = new StreamWriter(result.CsvPath, false, new UTF8Encoding(false), 65536))
-                            {
-                                double lastBid = 0, lastAsk = 0;
-                                long ticks = 0;
-                                for (int i = 0; i < bars.Bars.Count; i++)
-                                {
-                                    if ((i & 8191) == 0) stop.Token.ThrowIfCancellationRequested();
-                                    // Bar times are read as local to the configured zone,
-                                    // converted to UTC milliseconds and kept only within the
-                                    // half-open window [from, to).
-                                    DateTime local = DateTime.SpecifyKind(bars.Bars.GetTime(i), DateTimeKind.Unspecified);
-                                    long unix = new DateTimeOffset(TimeZoneInfo.ConvertTimeToUtc(local, zone)).ToUnixTimeMilliseconds();
-                                    if (unix < from || unix >= to) continue;
-                                    string stamp = local.ToString("yyyyMMddHHmmss", CultureInfo.InvariantCulture);
-                                    // Fraction is the 100-ns ticks within the second; e.g. 0.25 s
-                                    // past the stamp gives 2500000.
-                                    string fraction = (local.Ticks % TimeSpan.TicksPerSecond).ToString(CultureInfo.InvariantCulture);
-                                    double bid = hasBidAskSeries ? bars.Bars.GetBid(i) : 0;
-                                    double ask = hasBidAskSeries ? bars.Bars.GetAsk(i) : 0;
-                                    if (bid > 0 && ask > bid)
-                                    {
-                                        // Bid (kind 1) and ask (kind 0) rows are written only when
-                                        // the value changes; trades are kind 2 rows that carry
-                                        // volume.
-                                        if (bid != lastBid) { WriteTick(csv, 1, stamp, fraction, bid, 0); lastBid = bid; }
-                                        if (ask != lastAsk) { WriteTick(csv, 0, stamp, fraction, ask, 0); lastAsk = ask; }
-                                    }
-                                    long volume = bars.Bars.GetVolume(i);
-                                    double price = bars.Bars.GetClose(i);
-                                    if (price > 0 && volume > 0) { WriteTick(csv, 2, stamp, fraction, price, volume); ticks++; }
-                                }
-                                // Throws if no trade row fell inside the window.
-                                if (ticks == 0) throw new InvalidDataException("No historical ticks were supplied");
-                            }
-                            result.SourceKind = hasBidAskSeries ? "ProviderTicks" : "ProviderTicksNoQuotes";
+                            handle(bars, zone);
                             done.TrySetResult(true);
                         }
                         catch (Exception exception) { done.TrySetException(exception); }
@@ -295,10 +309,8 @@ namespace NinjaTrader.NinjaScript.AddOns
             });
             // Waits up to 90 s, and cancellation throws as well; GetResult then rethrows any error
             // set in the callback.
-            if (!done.Task.Wait(90000, stop.Token)) throw new TimeoutException("Historical tick export timed out");
+            if (!done.Task.Wait(90000, token)) throw new TimeoutException("Historical tick export timed out");
             done.Task.GetAwaiter().GetResult();
-            // Here the hash covers the CSV itself, while the replay path hashes the source file.
-            using (var sha = SHA256.Create()) using (var input = File.OpenRead(result.CsvPath)) result.SourceHash = BitConverter.ToString(sha.ComputeHash(input)).Replace("-", "").ToLowerInvariant();
         }
         static void WriteTick(StreamWriter csv, int kind, string stamp, string fraction, double price, long volume)
         {
