@@ -87,7 +87,7 @@ namespace NinjaTrader.Data
     {
         static string ReplayPath(string folder, Instrument instrument, DateTime day)
         {
-            return Path.Combine(folder, instrument.FullName, day.ToString("yyyyMMdd", CultureInfo.InvariantCulture) + ".nrd");
+            return Path.Combine(Globals.UserDataDir, folder, instrument.FullName, day.ToString("yyyyMMdd", CultureInfo.InvariantCulture) + ".nrd");
         }
 
         /// <summary>
@@ -98,7 +98,7 @@ namespace NinjaTrader.Data
             using (var csv = new StreamWriter(path))
                 for (DateTime day = from.Date; day <= to.Date; day = day.AddDays(1))
                 {
-                    string file = ReplayPath(Path.Combine(Globals.UserDataDir, "db", "replay"), instrument, day);
+                    string file = ReplayPath(Path.Combine("db", "replay"), instrument, day);
                     if (File.Exists(file))
                         foreach (string row in File.ReadLines(file)) csv.WriteLine(row);
                 }
@@ -112,8 +112,8 @@ namespace NinjaTrader.Data
         {
             return Task.Run(() =>
             {
-                string target = ReplayPath(Path.Combine(Globals.UserDataDir, "db", "replay"), instrument, day);
-                using (var input = File.OpenRead(ReplayPath(Path.Combine(Globals.UserDataDir, "replayserver"), instrument, day)))
+                string target = ReplayPath(Path.Combine("db", "replay"), instrument, day);
+                using (var input = File.OpenRead(ReplayPath("replayserver", instrument, day)))
                 {
                     Directory.CreateDirectory(Path.GetDirectoryName(target));
                     using (var output = File.Create(target))

@@ -98,10 +98,10 @@ namespace NinjaTrader.NinjaScript.AddOns
 
         void PublishSnapshot()
         {
-            MarketDepth<MarketDepthRow> depth = marketDepth;
-            if (instrument == null || depth == null) return;
-            PublishBook(depth.Asks, MarketDataType.Ask);
-            PublishBook(depth.Bids, MarketDataType.Bid);
+            // marketDepth is set before instrument in Start and never cleared.
+            if (instrument == null) return;
+            PublishBook(marketDepth.Asks, MarketDataType.Ask);
+            PublishBook(marketDepth.Bids, MarketDataType.Bid);
             foreach (RawEventRecord last in new[] { lastBid, lastAsk })
             {
                 if (last.Kind == 0) continue;
