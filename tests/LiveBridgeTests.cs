@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.IO.Pipes;
+using System.Threading;
 using System.Threading.Tasks;
 using NinjaTrader.Cbi;
 using NinjaTrader.NinjaScript.AddOns;
@@ -95,6 +96,53 @@ namespace NTDepthMap.Tests
                 publisher.Publish(new RawEventRecord { Kind = 1 });
                 Assert.Equal(0, publisher.QueueDepth);
                 Assert.Equal(0, publisher.DroppedEvents);
+            }
+        }
+
+        [Fact]
+        public void StopWithNoSubscriberLeavesNoPipeListening()
+        {
+            using (var publisher = new Nt8BridgePublisher(Pipe))
+            {
+                publisher.Start(Host.Contract, 0.25);
+                Thread.Sleep(200);
+                var watch = System.Diagnostics.Stopwatch.StartNew();
+                publisher.Stop();
+                // The worker leaves on its own, well before Stop's 500 ms grace ends.
+                Assert.True(watch.ElapsedMilliseconds < 400, watch.ElapsedMilliseconds + " ms");
+                using (var client = new NamedPipeClientStream(".", Pipe, PipeDirection.In))
+                    Assert.Throws<TimeoutException>(() => client.Connect(500));
+            }
+        }
+
+        /// <summary>
+        /// A producer publishes numbered records without pause while the viewer restarts the
+        /// bridge and reconnects: every viewer must see the numbers only rise.
+        /// </summary>
+        [Fact]
+        public void ARestartOrAReconnectSendsNoStaleRecords()
+        {
+            using (var publisher = new Nt8BridgePublisher(Pipe))
+            {
+                publisher.Start(Host.Contract, 0.25);
+                bool producing = true;
+                var producer = new Thread(() =>
+                {
+                    for (long i = 1; Volatile.Read(ref producing); i++) publisher.Publish(new RawEventRecord { Sequence = i });
+                }) { IsBackground = true };
+                producer.Start();
+                long last = 0;
+                for (int viewer = 0; viewer < 5; viewer++)
+                    using (BinaryReader reader = Subscribe())
+                        for (int i = 0; i < 20000; i++)
+                        {
+                            if (i % 1000 == 500) publisher.Start(Host.Contract, 0.25);
+                            long sequence = BitConverter.ToInt64(reader.ReadBytes(69), 40);
+                            Assert.True(sequence > last, sequence + " after " + last);
+                            last = sequence;
+                        }
+                Volatile.Write(ref producing, false);
+                producer.Join();
             }
         }
     }

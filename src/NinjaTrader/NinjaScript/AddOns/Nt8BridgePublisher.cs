@@ -48,6 +48,11 @@ namespace NinjaTrader.NinjaScript.AddOns
         readonly object sync = new object();
         Thread worker;
         /// <summary>
+        /// The pipe the worker is waiting on or serving, guarded by sync so Stop can close it and
+        /// end a blocked wait.
+        /// </summary>
+        NamedPipeServerStream active;
+        /// <summary>
         /// Publish reads these flags without the lock, so they are volatile.
         /// </summary>
         volatile bool running, connected;
@@ -149,6 +154,7 @@ namespace NinjaTrader.NinjaScript.AddOns
                 connected = false;
                 stopping = worker;
                 worker = null;
+                if (active != null) active.Dispose();
             }
             signal.Set();
             if (stopping != null)
@@ -178,8 +184,11 @@ namespace NinjaTrader.NinjaScript.AddOns
                         PipeDirection.Out,
                         1,
                         PipeTransmissionMode.Byte,
-                        PipeOptions.None))
+                        PipeOptions.Asynchronous))
                     {
+                        // Publishing the pipe under the lock Stop uses means either Stop closes
+                        // it, which ends the wait, or the worker sees running false and leaves.
+                        lock (sync) { if (!running) break; active = server; }
                         server.WaitForConnection();
                         // running is checked again after the blocking wait, so a stop during the
                         // wait does not mark a subscriber as connected.
@@ -263,23 +272,28 @@ namespace NinjaTrader.NinjaScript.AddOns
             }
         }
 
+        /// <summary>
+        /// Empties the ring by moving readIndex up to writeIndex; writeIndex stays the producer's
+        /// alone. The compare-exchange retries if the worker dequeued meanwhile.
+        /// </summary>
         void ClearQueue()
         {
-            Volatile.Write(ref readIndex, 0);
-            Volatile.Write(ref writeIndex, 0);
+            int tail;
+            do tail = Volatile.Read(ref readIndex);
+            while (Interlocked.CompareExchange(ref readIndex, Volatile.Read(ref writeIndex), tail) != tail);
         }
 
         /// <summary>
         /// Consumer side: the slot is read before readIndex advances, so the producer cannot
-        /// overwrite it while it is being read.
+        /// overwrite it while it is being read. The advance is a compare-exchange, so a ClearQueue
+        /// in between is not undone and the record read before it is not returned.
         /// </summary>
         bool TryDequeue(out RawEventRecord record)
         {
-            int tail = readIndex;
+            int tail = Volatile.Read(ref readIndex);
             if (tail == Volatile.Read(ref writeIndex)) { record = default(RawEventRecord); return false; }
             record = queue[tail];
-            Volatile.Write(ref readIndex, (tail + 1) & QueueMask);
-            return true;
+            return Interlocked.CompareExchange(ref readIndex, (tail + 1) & QueueMask, tail) == tail;
         }
 
         void RecordPeakQueueDepth(int value)

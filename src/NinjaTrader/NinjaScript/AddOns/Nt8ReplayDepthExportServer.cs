@@ -308,8 +308,10 @@ namespace NinjaTrader.NinjaScript.AddOns
                 catch (Exception exception) { done.TrySetException(exception); }
             });
             // Waits up to 90 s, and cancellation throws as well; GetResult then rethrows any error
-            // set in the callback.
-            if (!done.Task.Wait(90000, token)) throw new TimeoutException("Historical tick export timed out");
+            // set in the callback. A request that has not answered by then is disposed on the
+            // instrument's thread, after the call that made it.
+            try { if (!done.Task.Wait(90000, token)) throw new TimeoutException("Historical tick export timed out"); }
+            finally { if (!done.Task.IsCompleted) instrument.Dispatcher.InvokeAsync(() => { if (pending != null) pending.Dispose(); }); }
             done.Task.GetAwaiter().GetResult();
         }
         static void WriteTick(StreamWriter csv, int kind, string stamp, string fraction, double price, long volume)

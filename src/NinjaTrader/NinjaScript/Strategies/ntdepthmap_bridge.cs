@@ -339,14 +339,14 @@ namespace NinjaTrader.NinjaScript.AddOns
 
         internal static void WriteLine(string text)
         {
-            // When no session has started, this call starts one through Reset; lock is reentrant
-            // on the same thread, so Reset taking Sync again does not deadlock.
+            // When no session has started, this call starts one through Reset before writing the
+            // text; lock is reentrant on the same thread, so Reset taking Sync again does not
+            // deadlock.
             lock (Sync)
             {
                 if (!reset)
                 {
                     Reset();
-                    return;
                 }
 
                 WriteLineLocked(text);
