@@ -1334,7 +1334,7 @@ namespace NinjaTrader.NinjaScript.AddOns
 					// Binds instance properties of any visibility; indexers are skipped, and an
 					// ambiguous match or a throwing getter returns null, so every probe is allowed
 					// to fail without stopping the scan.
-					PropertyInfo property = target.GetType().GetProperty(name, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
+					PropertyInfo property = target.GetType().GetProperty(name, Flags);
 					if (property == null || property.GetIndexParameters().Length != 0)
 					{
 						return null;

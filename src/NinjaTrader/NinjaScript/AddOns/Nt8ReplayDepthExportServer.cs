@@ -48,7 +48,7 @@ namespace NinjaTrader.NinjaScript.AddOns
                 try
                 {
                     using (var pipe = new NamedPipeServerStream(
-                        "BrasaZo.NT8.ReplayHistory.v3",
+                        ReplayDepthExportProtocol.PipeName,
                         PipeDirection.InOut,
                         1,
                         PipeTransmissionMode.Byte,
