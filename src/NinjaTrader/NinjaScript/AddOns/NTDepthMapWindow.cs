@@ -1167,7 +1167,7 @@ namespace NinjaTrader.NinjaScript.AddOns
 			{
 				// Accepts at most 12 characters, all letters, digits, '-' or '_'; any space or
 				// other punctuation rejects the text.
-				if (string.IsNullOrWhiteSpace(text) || text.Length > MaxDepth)
+				if (string.IsNullOrWhiteSpace(text) || text.Length > 12)
 				{
 					return false;
 				}

@@ -199,8 +199,8 @@ namespace NinjaTrader.NinjaScript.AddOns
                 // given window and any collected ones in one pass.
                 for (int i = Windows.Count - 1; i >= 0; i--)
                 {
-                    object record = Windows[i].Target;
-                    if (record == null || record == window)
+                    object target = Windows[i].Target;
+                    if (target == null || target == window)
                         Windows.RemoveAt(i);
                 }
             }
