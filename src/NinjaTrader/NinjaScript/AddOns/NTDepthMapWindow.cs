@@ -111,22 +111,21 @@ namespace NinjaTrader.NinjaScript.AddOns
 			label.Margin = new Thickness(0, 0, 8, 0);
 			feedRow.Children.Add(label);
 
-			ComboBox box = new ComboBox();
-			box.Width = 190;
-			box.Height = 26;
-			box.IsEditable = true;
-			box.IsTextSearchEnabled = true;
+			instrumentBox = new ComboBox();
+			instrumentBox.Width = 190;
+			instrumentBox.Height = 26;
+			instrumentBox.IsEditable = true;
+			instrumentBox.IsTextSearchEnabled = true;
 			// The combo starts with "MNQ" typed in and listed, the same default that `StartBridge`
 			// and an empty discovery fall back to.
-			box.Text = "MNQ";
-			box.Foreground = ComboText;
-			box.Background = ComboBackground;
-			box.BorderBrush = ComboBorder;
+			instrumentBox.Text = "MNQ";
+			instrumentBox.Foreground = ComboText;
+			instrumentBox.Background = ComboBackground;
+			instrumentBox.BorderBrush = ComboBorder;
 			// Item style and resource overrides together force dark text on a white background in
 			// both the drop-down items and the template's brushes.
-			box.ItemContainerStyle = CreateReadableComboBoxItemStyle();
-			box.Margin = new Thickness(0, 0, 10, 0);
-			instrumentBox = box;
+			instrumentBox.ItemContainerStyle = CreateReadableComboBoxItemStyle();
+			instrumentBox.Margin = new Thickness(0, 0, 10, 0);
 			ApplyReadableComboResources(instrumentBox);
 			instrumentBox.Items.Add("MNQ");
 			instrumentBox.Loaded += InstrumentBoxLoaded;
@@ -134,33 +133,30 @@ namespace NinjaTrader.NinjaScript.AddOns
 			instrumentBox.SelectionChanged += InstrumentBoxSelectionChanged;
 			feedRow.Children.Add(instrumentBox);
 
-			Button start = new Button();
-			start.Content = "Start Bridge";
-			start.Height = 26;
-			start.MinWidth = 95;
-			start.Margin = new Thickness(0, 0, 6, 0);
-			startButton = start;
+			startButton = new Button();
+			startButton.Content = "Start Bridge";
+			startButton.Height = 26;
+			startButton.MinWidth = 95;
+			startButton.Margin = new Thickness(0, 0, 6, 0);
 			startButton.Click += StartClick;
 			feedRow.Children.Add(startButton);
 
-			Button stop = new Button();
-			stop.Content = "Stop";
-			stop.Height = 26;
-			stop.MinWidth = 70;
-			stop.IsEnabled = false;
-			stopButton = stop;
+			stopButton = new Button();
+			stopButton.Content = "Stop";
+			stopButton.Height = 26;
+			stopButton.MinWidth = 70;
+			stopButton.IsEnabled = false;
 			stopButton.Click += StopClick;
 			feedRow.Children.Add(stopButton);
 
 			Grid.SetRow(feedRow, 1);
 			root.Children.Add(feedRow);
 
-			TextBlock status = new TextBlock();
-			status.Foreground = MutedText;
-			status.TextWrapping = TextWrapping.Wrap;
-			status.Margin = new Thickness(0, 0, 0, 10);
-			status.Text = "Open a chart to populate this list from active NT8 chart instruments. You can still type an instrument manually.";
-			chartFeedStatus = status;
+			chartFeedStatus = new TextBlock();
+			chartFeedStatus.Foreground = MutedText;
+			chartFeedStatus.TextWrapping = TextWrapping.Wrap;
+			chartFeedStatus.Margin = new Thickness(0, 0, 0, 10);
+			chartFeedStatus.Text = "Open a chart to populate this list from active NT8 chart instruments. You can still type an instrument manually.";
 			Grid.SetRow(chartFeedStatus, 2);
 			root.Children.Add(chartFeedStatus);
 
